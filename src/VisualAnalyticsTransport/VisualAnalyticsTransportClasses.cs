@@ -1239,6 +1239,13 @@ namespace GARRETRA.EC.CyvaTor.VisualAnalyticsTransport
             _transportResponse = tr;
         }
         /// <summary>
+        /// Carries a failing answer of the server. The message comes from the response's Message.
+        /// </summary>
+        public TransportException(TransportResponse tr) : base(tr.Message)
+        {
+            _transportResponse = tr;
+        }
+        /// <summary>
         /// Wraps another exception with no response attached. TransportResponse is then null.
         /// </summary>
         public TransportException(Exception innerExc) : base (innerExc.Message, innerExc) { }

@@ -14,6 +14,7 @@ namespace GARRETRA.EC.CyvaTor.VisualAnalyticsTransport
         /// </summary>
         internal const String allowGuest = "allowguest";
         internal const String author = "author";
+        internal const String attachmentinfo = "attachmentinfo";
         internal const String attachmentinfos = "attachmentinfos";
         internal const String banner = "bannermessage";
         internal const String cachedreport = "cachedreport";
@@ -123,6 +124,7 @@ namespace GARRETRA.EC.CyvaTor.VisualAnalyticsTransport
         internal const String urls = "urls";
         internal const String usageVersion = "usageversion";
 
+        internal const String content = "content";
         internal const String contentKey = "contentkey";
         /// <summary>
         /// name, type and label are the generic names that other parts of the protocol share.
