@@ -33,5 +33,87 @@ namespace GARRETRA.EC.CyvaTor.Tests
             Assert.Equal("Invalid user id or password", ex.Message);
             Assert.Equal(1, ex.TransportResponse.ReturnCode);
         }
+
+        [Fact]
+        public void ProxyLogsOnAgainWhenTheSessionExpired()
+        {
+            using (var shortSessions = new StandIn("--SessionIdleSeconds=1"))
+            {
+                var logonInfo = new LogonInfo();
+                using (TransportServiceProxy proxy = TransportServiceProxy.CreateSession(shortSessions.VatUri, logonInfo))
+                {
+                    Assert.NotNull(proxy.GetUserCapabilities());
+                    Thread.Sleep(1500);
+                    CapabilitiesResponse capabilities = proxy.GetUserCapabilities();
+                    Assert.Contains("comment", capabilities.Capabilities);
+                    Assert.Equal(2, logonInfo.CredentialsAsked);
+                }
+            }
+        }
+
+        [Fact]
+        public void ExpiredSessionWithoutLogonInfoFails()
+        {
+            using (var shortSessions = new StandIn("--SessionIdleSeconds=1"))
+            using (TransportServiceProxy proxy = shortSessions.LogOn())
+            {
+                Thread.Sleep(1500);
+                Assert.Throws<System.Net.WebException>(() => proxy.GetUserCapabilities());
+            }
+        }
+
+        [Fact]
+        public void LogoutEndsTheSession()
+        {
+            TransportServiceProxy proxy = standIn.LogOn();
+            proxy.Logout();
+            InvalidOperationException ex = Assert.Throws<InvalidOperationException>(() => proxy.GetHistory());
+            Assert.Equal("User not logged on", ex.Message);
+            proxy.Dispose();
+        }
+
+        [Fact]
+        public void DisposeLogsOff()
+        {
+            var logonInfo = new LogonInfo();
+            TransportServiceProxy proxy = TransportServiceProxy.CreateSession(standIn.VatUri, logonInfo);
+            proxy.Dispose();
+            Assert.Throws<InvalidOperationException>(() => proxy.GetFolderContent());
+            Assert.Equal(1, logonInfo.CredentialsAsked);
+        }
+
+        [Fact]
+        public void ServerConfigNeedsNoLogon()
+        {
+            ServerConfigResponse config = TransportServiceProxy.GetServerConfig(standIn.VatUri);
+            Assert.Equal(0, config.ReturnCode);
+            Assert.Equal("7.1", config.sTransportServicesVersion);
+            Assert.True(config.SearchAvailable);
+            Assert.Equal(5, config.PasscodeAttempts);
+        }
+
+        [Fact]
+        public void ServerConfigOfAServerThatIsDownIsReturnCodeMinusOne()
+        {
+            string uri;
+            using (var stopped = new StandIn())
+            {
+                uri = stopped.VatUri;
+            }
+            ServerConfigResponse config = TransportServiceProxy.GetServerConfig(uri);
+            Assert.Equal(-1, config.ReturnCode);
+            Assert.Equal("EXECUTION_FAILURE", config.Reason);
+        }
+
+        [Fact]
+        public void UnknownMethodIsReportedAsNotFound()
+        {
+            using (TransportServiceProxy proxy = standIn.LogOn())
+            {
+                TransportException ex = Assert.Throws<TransportException>(
+                    () => proxy.MakeHttpWebRequest(new Uri(standIn.VatUri + "/onebi/services/noSuchMethod")));
+                Assert.Equal("The method does not exist", ex.Message);
+            }
+        }
     }
 }
