@@ -4,6 +4,8 @@ using System;
 using System.IO;
 using System.Linq;
 using System.ServiceModel.Channels;
+using System.Xml;
+using System.Xml.Linq;
 using GARRETRA.EC.CyvaTor.GARRETRAContentService;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
@@ -47,6 +49,7 @@ namespace StandInServer
             builder.Services.AddSingleton(vat);
             builder.Services.AddHttpContextAccessor();
             builder.Services.AddSoapCore();
+            builder.Services.AddSoapMessageProcessor(async (message, httpContext, next) => AddNilResult(await next(message)));
             builder.Services.AddScoped<IService, ContentService>();
 
             WebApplication app = builder.Build();
@@ -59,6 +62,35 @@ namespace StandInServer
                 ctx.Response.Headers.Location = settings.StoredProcessWebAppUrl;
             });
             return app;
+        }
+
+        /// <summary>
+        /// SoapCore leaves a null result out of the reply, and a WCF client then loses the out
+        /// parameters that follow it (errorMessage); put the result back as a nil element.
+        /// </summary>
+        private static Message AddNilResult(Message reply)
+        {
+            if (reply == null || reply.IsFault || reply.IsEmpty)
+            {
+                return reply;
+            }
+            XElement body;
+            using (XmlDictionaryReader reader = reply.GetReaderAtBodyContents())
+            {
+                body = (XElement)XNode.ReadFrom(reader);
+            }
+            // The out parameters come back here as the raw text SoapCore wrote them in; read them as elements.
+            body = XElement.Parse(string.Format("<{0} xmlns=\"{1}\">{2}</{0}>", body.Name.LocalName, body.Name.NamespaceName,
+                string.Concat(body.Nodes().Select(n => n is XText ? ((XText)n).Value : n.ToString()))));
+            XName result = body.Name.Namespace + (body.Name.LocalName.Substring(0, body.Name.LocalName.Length - "Response".Length) + "Result");
+            if (body.Element(result) == null)
+            {
+                body.AddFirst(new XElement(result, new XAttribute(XNamespace.Get("http://www.w3.org/2001/XMLSchema-instance") + "nil", true)));
+            }
+            Message fixedReply = Message.CreateMessage(reply.Version, reply.Headers.Action, XmlReader.Create(new StringReader(body.ToString(SaveOptions.DisableFormatting))));
+            fixedReply.Headers.CopyHeadersFrom(reply);
+            fixedReply.Properties.CopyProperties(reply.Properties);
+            return fixedReply;
         }
 
         /// <summary>The address the started server listens at, such as http://127.0.0.1:5080.</summary>

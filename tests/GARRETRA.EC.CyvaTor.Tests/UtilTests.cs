@@ -40,5 +40,14 @@ namespace GARRETRA.EC.CyvaTor.Tests
             Assert.Equal("/Shared Data/Sales", TransportServiceProxy.ConvertStorageLocationToMetadataPath("SBIP://METASERVER/Shared Data/Sales(Report)"));
             Assert.Equal("/Shared Data/Sales", TransportServiceProxy.ConvertStorageLocationToMetadataPath("/Shared Data/Sales"));
         }
+
+        [Fact]
+        public void UnknownTagIsReportedAndTheParseGoesOn()
+        {
+            var answer = System.Xml.Linq.XElement.Parse("<response><newtag>1</newtag><returncode>0</returncode><shareurl>/x/report</shareurl></response>");
+            TransportResponse tr = new TransportResponse(answer, "http://host:8080");
+            Assert.Equal(0, tr.ReturnCode);
+            Assert.Equal("http://host:8080/x/report", tr.ShareUrl);
+        }
     }
 }
