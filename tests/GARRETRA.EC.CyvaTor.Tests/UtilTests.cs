@@ -44,9 +44,9 @@ namespace GARRETRA.EC.CyvaTor.Tests
         [Fact]
         public void UnknownTagIsReportedAndTheParseGoesOn()
         {
-            var answer = System.Xml.Linq.XElement.Parse("<response><newtag>1</newtag><returncode>0</returncode><shareurl>/x/report</shareurl></response>");
+            var answer = System.Xml.Linq.XElement.Parse("<response><newtag>1</newtag><returncode>3</returncode><shareurl>/x/report</shareurl></response>");
             TransportResponse tr = new TransportResponse(answer, "http://host:8080");
-            Assert.Equal(0, tr.ReturnCode);
+            Assert.Equal(3, tr.ReturnCode);
             Assert.Equal("http://host:8080/x/report", tr.ShareUrl);
         }
     }
