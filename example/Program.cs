@@ -40,9 +40,9 @@ namespace Example
     /// folder, and logs off.
     /// Usage: Example VAT_URI USER PASSWORD [CONTENT_SERVICE_URI]
     /// </summary>
-    static class Program
+    public static class Program
     {
-        static int Main(string[] args)
+        public static int Main(string[] args)
         {
             if (args.Length < 3)
             {
