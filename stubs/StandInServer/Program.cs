@@ -11,7 +11,8 @@ namespace StandInServer
         {
             WebApplication app = StandInHost.Build(args);
             app.Start();
-            Console.WriteLine("Stand-in VAT service: {0}/{1}", StandInHost.Address(app), app.Services.GetService(typeof(StandInSettings)) is StandInSettings s ? s.TransportPath : "");
+            var settings = (StandInSettings)app.Services.GetService(typeof(StandInSettings));
+            Console.WriteLine("Stand-in VAT service: {0}/{1}", StandInHost.Address(app), settings.TransportPath);
             Console.WriteLine("Stand-in Content Service: {0}{1}", StandInHost.Address(app), StandInHost.ContentServicePath);
             app.WaitForShutdown();
         }
