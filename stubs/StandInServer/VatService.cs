@@ -750,10 +750,11 @@ namespace StandInServer
             double seconds;
             if (generation != null && double.TryParse(timeout, NumberStyles.Float, CultureInfo.InvariantCulture, out seconds))
             {
-                TimeSpan wait = generation.ReadyAt - DateTime.UtcNow;
-                if (wait > TimeSpan.Zero)
+                DateTime end = DateTime.UtcNow.AddSeconds(seconds);
+                while (generation.ReadyAt > DateTime.UtcNow && DateTime.UtcNow < end)
                 {
-                    await Task.Delay(wait < TimeSpan.FromSeconds(seconds) ? wait : TimeSpan.FromSeconds(seconds));
+                    TimeSpan wait = (generation.ReadyAt < end ? generation.ReadyAt : end) - DateTime.UtcNow;
+                    await Task.Delay(wait > TimeSpan.FromMilliseconds(1) ? wait : TimeSpan.FromMilliseconds(1));
                 }
             }
         }

@@ -32,7 +32,7 @@ namespace GARRETRA.EC.CyvaTor.Tests
         {
             ReportResponse rr = proxy.GetReportResponse(Reports.Sales);
             CachedReport cr;
-            CachedReportResponse crr = proxy.GetReport(rr, folder, out cr, TransportServiceProxy.DataLevel.baseline);
+            CachedReportResponse crr = proxy.GetReport(rr, folder, out cr, TransportServiceProxy.DataLevel.baseline, 120);
 
             Assert.Equal(0, crr.ReturnCode);
             Assert.Equal("baseline", cr.DataLevel);
