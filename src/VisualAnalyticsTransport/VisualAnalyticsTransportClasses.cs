@@ -354,9 +354,8 @@ namespace GARRETRA.EC.CyvaTor.VisualAnalyticsTransport
 
                     case "supportedtypes":
                         SupportedTypes = new List<Supportedtypes>();
-                        // DescendantNodes walks every level below supportedtypes, not only direct
-                        // children. Each node becomes one entry.
-                        foreach (var type in childElement.DescendantNodes())
+                        // Each element directly below supportedtypes becomes one entry.
+                        foreach (var type in childElement.Elements())
                         {
                             // Attributes that are missing keep the type's default values.
                             Supportedtypes temp = new Supportedtypes();
@@ -1094,9 +1093,9 @@ namespace GARRETRA.EC.CyvaTor.VisualAnalyticsTransport
 
                     case "supportedtypes":
                         SupportedTypes = new List<Supportedtypes>();
-                        // Same parsing as in LogonResponse. DescendantNodes covers all levels
-                        // below supportedtypes.
-                        foreach (var type in childElement.DescendantNodes())
+                        // Same parsing as in LogonResponse: one entry per element directly below
+                        // supportedtypes.
+                        foreach (var type in childElement.Elements())
                         {
                             Supportedtypes temp = new Supportedtypes();
                             var sType = (XElement)type;

@@ -18,6 +18,9 @@ namespace StandInServer
         /// <summary>transportservicesversion of getServerConfig; above 6.2 reports are generated in the background.</summary>
         public string Version { get; set; } = "7.1";
 
+        /// <summary>Whether the VAT answers are written indented, with whitespace between the elements.</summary>
+        public bool IndentAnswers { get; set; } = false;
+
         /// <summary>Seconds a session may stay unused before it ends.</summary>
         public double SessionIdleSeconds { get; set; } = 1800;
 

@@ -120,7 +120,7 @@ namespace StandInServer
             if (answer.Xml != null || answer.Bytes != null)
             {
                 ctx.Response.ContentType = answer.ContentType;
-                byte[] bytes = answer.Bytes ?? System.Text.Encoding.UTF8.GetBytes(answer.Xml.ToString(SaveOptions.DisableFormatting));
+                byte[] bytes = answer.Bytes ?? System.Text.Encoding.UTF8.GetBytes(answer.Xml.ToString(settings.IndentAnswers ? SaveOptions.None : SaveOptions.DisableFormatting));
                 await ctx.Response.Body.WriteAsync(bytes, 0, bytes.Length);
             }
         }

@@ -27,6 +27,17 @@ namespace GARRETRA.EC.CyvaTor.Tests
         }
 
         [Fact]
+        public void IndentedAnswersListEachSupportedTypeOnce()
+        {
+            using (var indenting = new StandIn("--IndentAnswers=true"))
+            using (TransportServiceProxy proxy = indenting.LogOn())
+            {
+                Assert.Equal("Report", Assert.Single(proxy.logonResponse.SupportedTypes).name);
+                Assert.Equal("Report", Assert.Single(TransportServiceProxy.GetServerConfig(indenting.VatUri).SupportedTypes).name);
+            }
+        }
+
+        [Fact]
         public void WrongPasswordEndsInTransportException()
         {
             TransportException ex = Assert.Throws<TransportException>(() => standIn.LogOn("alice", "wrong"));
