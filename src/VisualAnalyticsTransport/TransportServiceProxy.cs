@@ -1419,7 +1419,7 @@ namespace GARRETRA.EC.CyvaTor.VisualAnalyticsTransport
                 }
                 if (!string.IsNullOrEmpty(sVersion))
                 {
-                    retval = Convert.ToDouble(sVersion);
+                    retval = Convert.ToDouble(sVersion, System.Globalization.CultureInfo.InvariantCulture);
                 }
             }
             return retval;

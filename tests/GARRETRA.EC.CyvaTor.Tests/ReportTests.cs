@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
@@ -56,6 +57,21 @@ namespace GARRETRA.EC.CyvaTor.Tests
                 Assert.Equal("nodata", cr.DataLevel);
                 Assert.Equal("report.xml", cr.Urls.Single().Name);
                 Assert.True(File.Exists(Path.Combine(folder, "reportmetadata.xml")));
+
+                CultureInfo culture = CultureInfo.CurrentCulture;
+                var commaDecimal = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+                commaDecimal.NumberFormat.NumberDecimalSeparator = ",";
+                commaDecimal.NumberFormat.NumberGroupSeparator = "\u00A0";
+                CultureInfo.CurrentCulture = commaDecimal;
+                try
+                {
+                    Assert.Equal(0, oldProxy.GetReport(Reports.Sales, folder, out cr, TransportServiceProxy.DataLevel.nodata).ReturnCode);
+                    Assert.Equal("report.xml", cr.Urls.Single().Name);
+                }
+                finally
+                {
+                    CultureInfo.CurrentCulture = culture;
+                }
             }
         }
 
