@@ -60,9 +60,10 @@ namespace GARRETRA.EC.CyvaTor.VisualAnalyticsTransport
                         // ContentLength is the UTF-8 byte count, not the character count; "é" is
                         // one character but two bytes.
                         request.ContentLength = encodedPayload.LongLength;
-                        Stream requestStream = request.GetRequestStream();
-                        requestStream.Write(encodedPayload, 0, encodedPayload.Length);
-                        requestStream.Close();
+                        using (Stream requestStream = request.GetRequestStream())
+                        {
+                            requestStream.Write(encodedPayload, 0, encodedPayload.Length);
+                        }
                     }
                     break;
             }

@@ -722,7 +722,7 @@ namespace GARRETRA.EC.CyvaTor.VisualAnalyticsTransport
             string getUrl = this.birdTransportServerUri + "/onebi/services/getSharedURL" + "?location=" + encodedSBIP;
             if (!string.IsNullOrEmpty(section))
             {
-                getUrl += string.Format("&section={0}", section);
+                getUrl += string.Format("&section={0}", Util.UrlEncode(section));
             }
             return new System.Uri(getUrl);
         }
@@ -795,9 +795,16 @@ namespace GARRETRA.EC.CyvaTor.VisualAnalyticsTransport
                     {
                         try
                         {
+                            wrResponse.Dispose();
+                            wrResponse = null;
                             reCreateSession();
 
-                            wrResponse = TransportServiceAPI.MakeHttpWebRequest(requestUri, requestMethod, requestPayload, GetHeaders(), "application/xml", _ccSession, allowRedirect);
+                            System.Net.WebHeaderCollection retryHeaders = GetHeaders();
+                            if (headers != null)
+                            {
+                                retryHeaders.Add(headers);
+                            }
+                            wrResponse = TransportServiceAPI.MakeHttpWebRequest(requestUri, requestMethod, requestPayload, retryHeaders, acceptHeaderType, _ccSession, allowRedirect);
                         }
                         catch (System.Net.WebException wex2)
                         {
@@ -1581,10 +1588,10 @@ namespace GARRETRA.EC.CyvaTor.VisualAnalyticsTransport
             {
                 retCRR = GetReport(rr, folder,out cr, dataLevel);
             }
-            else if (rr.ReturnCode != 0)
+            else if (rr == null || rr.ReturnCode != 0)
             {
                 // well something wrong happened. throw it
-                throw new TransportException(rr);
+                throw new TransportException(rr ?? new TransportResponse());
             }
             return retCRR;
         }
